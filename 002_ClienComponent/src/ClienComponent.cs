@@ -83,6 +83,10 @@ namespace ClienComponent
         [OperationContract(IsOneWay = true)]
         void OnWCFEvent(AlertData e);
     }
+    [ServiceContract(CallbackContract = typeof(IMyEvents))]
+    public interface IMySubscriptionService : ISubscriptionService
+    {
+    }
     public delegate void WcfAlertDelegate(AlertData e);
     public delegate void MirilioAlertDelegate(AlertData e);
     public enum ReceiverProtocolType

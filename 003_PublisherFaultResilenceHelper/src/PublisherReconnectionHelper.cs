@@ -167,6 +167,7 @@ namespace PublisherFaultResilenceHelper
             //Will wait here for connection to succeed or timeout occurs
             if (waitob.WaitOne(timeoutMSec, false))
             {
+                client.Close();
                 if (asynexception == null){
                     return true;
                 }

@@ -122,6 +122,7 @@ namespace SubscriberFaultResilenceHelper
 
             if (waitob.WaitOne(timeoutMSec, false))
             {
+                socket.Close();
                 if (asynexception == null)
                     return true;
                 else

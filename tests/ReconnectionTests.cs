@@ -105,12 +105,20 @@ namespace Tests
             Assert.True(SubscribeReconnectionHelper.isServerUp("net.pipe://localhost/Subscription"));
             Assert.False(PublisherReconnectionHelper.isServerUp("net.tcp://127.0.0.1:8719/Publish"));
             Assert.False(SubscribeReconnectionHelper.isServerUp("net.tcp://127.0.0.1:8719/Subscription"));
+            // A name that does not resolve, and an address with no port, count as down.
+            Assert.False(PublisherReconnectionHelper.isServerUp("net.tcp://no-such-host.invalid:8719/Publish"));
+            Assert.False(SubscribeReconnectionHelper.isServerUp("net.tcp://no-such-host.invalid:8719/Subscription"));
+            Assert.False(PublisherReconnectionHelper.isServerUp("net.tcp://127.0.0.1/Publish"));
+            Assert.False(SubscribeReconnectionHelper.isServerUp("net.tcp://127.0.0.1/Subscription"));
 
             ServiceHost host = CentralMessagingServer.MessagingServer.Open();
             try
             {
                 Assert.True(SubscribeReconnectionHelper.isServerUp(ConfigurationManager.AppSettings["EndpointAddress"]));
                 Assert.True(PublisherReconnectionHelper.isServerUp(ConfigurationManager.AppSettings["PublishAddress"]));
+                // A host name is resolved.
+                Assert.True(SubscribeReconnectionHelper.isServerUp(ConfigurationManager.AppSettings["EndpointAddress"].Replace("127.0.0.1", "localhost")));
+                Assert.True(PublisherReconnectionHelper.isServerUp(ConfigurationManager.AppSettings["PublishAddress"].Replace("127.0.0.1", "localhost")));
                 // Mono's listener serves one connection at a time, so a probe left open stalls these.
                 Alerts alerts = new Alerts();
                 Task.Run(() =>

@@ -132,11 +132,13 @@ namespace PublisherFaultResilenceHelper
             }
             else
             {
-                if (endpointParts[1] != null && endpointParts[2] != null)
+                if (endpointParts.Length > 2)
                 {
-                    // Needs a literal IP after "//"; a host name makes Parse throw, and that
-                    // exception escapes the polling loop.
-                    IPAddress ip = IPAddress.Parse(endpointParts[1].Remove(0, 2));
+                    // The host after "//" may be a literal IP or a name; a name that does not
+                    // resolve counts as down.
+                    IPAddress ip;
+                    try { ip = System.Net.Dns.GetHostByName(endpointParts[1].Remove(0, 2)).AddressList[0]; }
+                    catch (SocketException) { return false; }
                     // For "8000/svc" the port is 8000.
                     int port = Convert.ToInt32(endpointParts[2].Split('/')[0]);
                     IPEndPoint endpoints = new IPEndPoint(ip, port);

@@ -87,15 +87,22 @@ namespace SubscriberFaultResilenceHelper
             if (contentarray[0] != null && contentarray[0] == "net.pipe")
                 return true;
 
-            // Split never yields null elements; an endpoint with fewer than three parts throws
-            // IndexOutOfRangeException instead of reaching the final return.
-            if (contentarray[1] != null)
+            // An endpoint with fewer than three parts has no port to probe, so it counts as down.
+            if (contentarray.Length > 1)
             {
-                if (contentarray[2] != null)
+                if (contentarray.Length > 2)
                 {
-                    // Drops the leading "//"; the host must be a literal IP address, because
-                    // IPAddress.Parse does not resolve names.
-                    IPAddress hostIP = IPAddress.Parse(contentarray[1].Remove(0, 2));
+                    // Drops the leading "//"; the host may be a literal IP or a name, and a name
+                    // that does not resolve counts as down.
+                    IPAddress hostIP;
+                    try
+                    {
+                        hostIP = Dns.GetHostByName(contentarray[1].Remove(0, 2)).AddressList[0];
+                    }
+                    catch (SocketException)
+                    {
+                        return false;
+                    }
 
                     int portNo = Convert.ToInt32(contentarray[2].Split("/".ToCharArray())[0]);
 

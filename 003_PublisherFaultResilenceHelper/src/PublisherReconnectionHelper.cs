@@ -117,7 +117,8 @@ namespace PublisherFaultResilenceHelper
                             }
 
                         }
-            // An address with any other scheme also returns true, though no proxy is set.
+                        else
+                            return false;
             return true;
         }
 

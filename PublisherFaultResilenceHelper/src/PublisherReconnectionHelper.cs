@@ -30,30 +30,20 @@ namespace PublisherFaultResilenceHelper
             threadparam.ServiceEndpoint = serviceEndpoint;
             // The work item runs on the thread pool, so reconnect returns at once and the caller
             // is handed the new proxy later.
-            WaitCallback eventthread = (data) =>
-                {
-                    trytoconnect(data as ThreadParam);
-                };
-            Action<ThreadParam> tryconnect = (callbackData) =>
-                {
-                    ThreadPool.QueueUserWorkItem(eventthread, callbackData);
-                };
-            //start the thread
-            tryconnect(threadparam);
+            ThreadPool.QueueUserWorkItem(trytoconnect, threadparam);
 
         }
 
         private static void trytoconnect(object threadparam)
         {
             ServiceEndpoint endpoint = ((ThreadParam)threadparam).ServiceEndpoint;
-            IProxy ui = (IProxy)((ThreadParam)threadparam).Ui;
+            IProxy ui = ((ThreadParam)threadparam).Ui;
             // Loops until a proxy is built; while the host stays down this thread never ends.
             while (true)
             {
                 if (isServerUp(endpoint.Address.Uri.ToString()))
                 {
-                    bool connection = reestablishconnectionwithServer(ui, endpoint.Address.Uri.ToString());
-                    if (connection)
+                    if (reestablishconnectionwithServer(ui, endpoint.Address.Uri.ToString()))
                         break;
                 }
                 // Waits ten seconds between attempts, both when the host is down and when building
@@ -144,8 +134,7 @@ namespace PublisherFaultResilenceHelper
                     int port = Convert.ToInt32(endpointParts[2].Split('/')[0]);
                     IPEndPoint endpoints = new IPEndPoint(ip, port);
                     // Gives the probe four seconds before the host is counted as down.
-                    bool result = Connect(endpoints, 4000);
-                    return result;
+                    return Connect(endpoints, 4000);
                 }
             }
             return false;

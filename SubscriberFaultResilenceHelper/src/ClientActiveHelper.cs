@@ -1,4 +1,3 @@
-using System;
 using System.Threading;
 using Contacts;
 
@@ -50,17 +49,7 @@ namespace SubscriberFaultResilenceHelper
             receiverthreadparam.ReceiverProtocolType = receiverProtocolType;
             receiverthreadparam.Subscriber = subscriber;
 
-            WaitCallback eventthread = delegate(object data)
-            {
-                livetest(data as ReceiverThreadParam);
-            };
-
-            Action<ReceiverThreadParam> ThreadCaller = delegate(ReceiverThreadParam callbackData)
-            {
-                ThreadPool.QueueUserWorkItem(eventthread, callbackData);
-            };
-
-            ThreadCaller(receiverthreadparam);
+            ThreadPool.QueueUserWorkItem(livetest, receiverthreadparam);
         }
     }
 }

@@ -18,16 +18,7 @@ namespace SubscriberFaultResilenceHelper
             receiverthreadparam.Subscriber = ievent;
             receiverthreadparam.ReceiverProtocolType = protocoltype;
 
-            WaitCallback eventthread = delegate(object data)
-            {
-                trytoconnect(data as ReceiverThreadParam);
-            };
-
-            Action<ReceiverThreadParam> ThreadCaller = delegate(ReceiverThreadParam callbackData)
-            {
-                ThreadPool.QueueUserWorkItem(eventthread, callbackData);
-            };
-            ThreadCaller(receiverthreadparam);
+            ThreadPool.QueueUserWorkItem(trytoconnect, receiverthreadparam);
         }
 
         /// <summary>
@@ -50,8 +41,7 @@ namespace SubscriberFaultResilenceHelper
                 // against a server that is down.
                 if (isServerUp(endpoint))
                 {
-                    bool isconnected = SubscribeReconnectionHelper.reestablishconnectionwithServer(CommunicationObject, subscriber, receiverProtocolType);
-                    if (isconnected)
+                    if (SubscribeReconnectionHelper.reestablishconnectionwithServer(CommunicationObject, subscriber, receiverProtocolType))
                     {
                         break;
                     }
@@ -107,8 +97,7 @@ namespace SubscriberFaultResilenceHelper
                     int portNo = Convert.ToInt32(contentarray[2].Split("/".ToCharArray())[0]);
 
                     IPEndPoint ep = new IPEndPoint(hostIP, portNo);
-                    bool isUp = SubscribeReconnectionHelper.Connect(ep, 4000);
-                    return isUp;
+                    return SubscribeReconnectionHelper.Connect(ep, 4000);
                 }
             }
             return false;

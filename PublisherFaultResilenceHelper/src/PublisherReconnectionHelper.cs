@@ -60,9 +60,9 @@ namespace PublisherFaultResilenceHelper
                 {
                     try
                     {
-                        EndpointAddress address1 = new EndpointAddress(endpoint);
-                        NetNamedPipeBinding namedPiepBinding = new NetNamedPipeBinding();
-                        ui.Proxy = new PublisherProxy(namedPiepBinding, address1);
+                        EndpointAddress address = new EndpointAddress(endpoint);
+                        NetNamedPipeBinding namedPipeBinding = new NetNamedPipeBinding();
+                        ui.Proxy = new PublisherProxy(namedPipeBinding, address);
                     }
                     catch
                     {
@@ -74,11 +74,11 @@ namespace PublisherFaultResilenceHelper
                     {
                         try
                         {
-                            EndpointAddress address1 = new EndpointAddress(endpoint);
+                            EndpointAddress address = new EndpointAddress(endpoint);
                             // Security is turned off, so the publisher's binding must also use
                             // SecurityMode.None or the channel will not open.
-                            NetTcpBinding tcpPiepBinding = new NetTcpBinding(SecurityMode.None);
-                            ui.Proxy = new PublisherProxy(tcpPiepBinding, address1);
+                            NetTcpBinding tcpBinding = new NetTcpBinding(SecurityMode.None);
+                            ui.Proxy = new PublisherProxy(tcpBinding, address);
                         }
                         catch
                         {
@@ -90,16 +90,16 @@ namespace PublisherFaultResilenceHelper
                         {
                             try
                             {
-                                WSDualHttpBinding dualHttpPiepBinding = new WSDualHttpBinding();
-                                EndpointAddress address1 = new EndpointAddress(endpoint); ;
+                                WSDualHttpBinding dualHttpBinding = new WSDualHttpBinding();
+                                EndpointAddress address = new EndpointAddress(endpoint);
                                 string strHostName = System.Net.Dns.GetHostName();
                                 IPHostEntry ipEntry = System.Net.Dns.GetHostByName(strHostName);
                                 IPAddress[] addr = ipEntry.AddressList;
                                 // A dual HTTP binding needs a callback address here; it takes the
                                 // first address of the local host on port 3000, so that port must
                                 // be free.
-                                dualHttpPiepBinding.ClientBaseAddress = new Uri("http://" + addr[0].ToString() + ":3000/");
-                                ui.Proxy = new PublisherProxy(dualHttpPiepBinding, address1);
+                                dualHttpBinding.ClientBaseAddress = new Uri("http://" + addr[0].ToString() + ":3000/");
+                                ui.Proxy = new PublisherProxy(dualHttpBinding, address);
                             }
                             catch
                             {
@@ -142,7 +142,7 @@ namespace PublisherFaultResilenceHelper
 
         }
 
-        //Te following method is a wrapper to control our waiting time
+        //The following method is a wrapper to control our waiting time
         public static bool Connect(IPEndPoint remoteEndPoint, int timeoutMSec)
         {
             string host = Convert.ToString(remoteEndPoint.Address);
@@ -183,7 +183,7 @@ namespace PublisherFaultResilenceHelper
                 TcpClient client = ar.AsyncState as TcpClient;
                 if (client.Client != null) client.EndConnect(ar);
                 // A callback that saw no connection still counts as a failure.
-                if (!client.Connected)asynexception = new Exception(); ;
+                if (!client.Connected)asynexception = new Exception();
             }
             catch (Exception ex){ asynexception = ex; }
             finally { waitob.Set(); }//Signalling
